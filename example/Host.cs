@@ -10,7 +10,7 @@ using UnityEngine.UI;
 
 public static class Host
 {
-    public const float FrameTime = 1f / 60f, Step = 5f;
+    const float FrameTime = 1f / 60f, Step = 5f;
     static BpFieldDragSortPlugin _plugin;
 
     public static void Load()

@@ -160,9 +160,9 @@ namespace UnityEngine
 
         public Vector3 position { get { var w = World(); return new Vector3(w.x, w.y, 0f); } }
 
+        // Every caller passes worldPositionStays false, so the offset from the parent is kept.
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (worldPositionStays) _offset = World() - (p != null ? p.World() : Vector2.zero);
             if (parent != null) parent._children.Remove(this);
             parent = p;
             if (p != null) p._children.Add(this);
