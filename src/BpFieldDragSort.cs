@@ -376,14 +376,14 @@ namespace BpFieldDragSort
             // World corner 0 is bottom-left and corner 1 is top-left; their y values are compared
             // directly with the screen-space mouse y.
             float top = wc[1].y, bottom = wc[0].y, my = Input.mousePosition.y;
-            float dir = 0f;
+            float scrollDelta = 0f;
             // Example: a pointer 22 px inside the top zone gives a factor of 0.5, so 130 units/s;
             // at dt 0.016 that is 2.08, and over a content height of 1000 it adds 0.00208 to the
             // normalized position, scrolling toward the top.
-            if (my > top - EdgeZone) dir = ScrollSpeed * Mathf.Clamp01((my - (top - EdgeZone)) / EdgeZone) * Time.unscaledDeltaTime;
-            else if (my < bottom + EdgeZone) dir = -ScrollSpeed * Mathf.Clamp01((bottom + EdgeZone - my) / EdgeZone) * Time.unscaledDeltaTime;
-            if (Mathf.Abs(dir) > 0.0001f)
-                _scroll.verticalNormalizedPosition = Mathf.Clamp01(_scroll.verticalNormalizedPosition + dir / _content.rect.height);
+            if (my > top - EdgeZone) scrollDelta = ScrollSpeed * Mathf.Clamp01((my - (top - EdgeZone)) / EdgeZone) * Time.unscaledDeltaTime;
+            else if (my < bottom + EdgeZone) scrollDelta = -ScrollSpeed * Mathf.Clamp01((bottom + EdgeZone - my) / EdgeZone) * Time.unscaledDeltaTime;
+            if (Mathf.Abs(scrollDelta) > 0.0001f)
+                _scroll.verticalNormalizedPosition = Mathf.Clamp01(_scroll.verticalNormalizedPosition + scrollDelta / _content.rect.height);
         }
 
         static void PositionRows(Vector2 pointer)
