@@ -408,8 +408,8 @@ namespace BpFieldDragSort
             float yBottom = SlotY(n - 1), yTop = SlotY(0);
             y = Mathf.Clamp(y, yBottom, yTop);
             _row.rt.anchoredPosition = new Vector2(_xs[_dragIdx], y);
-            int slot2 = Mathf.Clamp(Mathf.RoundToInt((SlotY(0) - y) / Pitch), 0, n - 1);
-            if (slot2 != _target) { _target = slot2; ShiftOthers(); }
+            int nearestSlot = Mathf.Clamp(Mathf.RoundToInt((SlotY(0) - y) / Pitch), 0, n - 1);
+            if (nearestSlot != _target) { _target = nearestSlot; ShiftOthers(); }
         }
 
         // 布局模式下的目标槽位：指针位于其上方的第一行；都不满足时为最后一行。
